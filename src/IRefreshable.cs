@@ -1,0 +1,7 @@
+namespace BootTask.Server
+{
+    public interface IRefreshable
+    {
+        void Refresh();
+    }
+}
