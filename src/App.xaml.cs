@@ -1,0 +1,26 @@
+using System.Windows;
+using BootTask.Server.Core;
+
+namespace BootTask.Server
+{
+    public partial class App : Application
+    {
+        protected override void OnStartup(StartupEventArgs e)
+        {
+            base.OnStartup(e);
+            SettingsManager.Load();
+            Db.Init();
+            ClientVersionManager.Init();
+            ApiServer.Start();
+            Scheduler.Init();
+            UpdateService.Init();
+            TrayService.Initialize();
+
+            // 关闭主窗口只是隐藏到托盘，程序继续运行
+            var win = new MainWindow();
+            MainWindow = win;
+            win.Show();
+            win.TryShowLoginLock();
+        }
+    }
+}
