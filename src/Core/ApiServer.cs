@@ -130,9 +130,14 @@ namespace BootTask.Server.Core
         {
             try
             {
-                var path = ctx.Request.Url.AbsolutePath.TrimEnd('/').ToLowerInvariant();
-                if (ctx.Request.HttpMethod == "GET" && path == "/api/health")
+                // 只有 GET 接口
+                var path = ctx.Request.HttpMethod == "GET" ? ctx.Request.Url.AbsolutePath.TrimEnd('/').ToLowerInvariant() : "";
+                if (path == "/api/health")
                     WriteJson(ctx, 200, new { ok = true, version = AppInfo.AppVersion });
+                else if (path == "/api/checkin")
+                    Checkin(ctx);
+                else if (path == "/api/client-update")
+                    ClientUpdate(ctx);
                 else
                     WriteJson(ctx, 404, new { ok = false, error = "not found" });
             }
@@ -140,6 +145,30 @@ namespace BootTask.Server.Core
             {
                 Log("api", "请求处理失败: " + e.Message);
                 try { ctx.Response.Abort(); } catch { }
+            }
+        }
+
+        // 客户机签到，应答中带客户端更新信息（已是最新或服务端无客户端时为 null）
+        private static void Checkin(HttpListenerContext ctx)
+        {
+            var name = (ctx.Request.QueryString["name"] ?? "").Trim();
+            if (name.Length == 0) { WriteJson(ctx, 400, new { ok = false, error = "缺少机器名 name" }); return; }
+            Db.CheckinMachine(name, ctx.Request.RemoteEndPoint.Address.ToString());
+            var update = ClientVersionManager.BuildUpdateInfo(ctx.Request.QueryString["version"], "http://" + ctx.Request.Url.Authority);
+            WriteJson(ctx, 200, new { ok = true, clientUpdate = update });
+        }
+
+        // 下载最新客户端，需带访问令牌
+        private static void ClientUpdate(HttpListenerContext ctx)
+        {
+            if (ctx.Request.QueryString["token"] != SettingsManager.Token) { WriteJson(ctx, 403, new { ok = false, error = "令牌无效" }); return; }
+            if (!ClientVersionManager.HasClient) { WriteJson(ctx, 404, new { ok = false, error = "服务端没有客户端程序" }); return; }
+            using (var fs = new FileStream(ClientVersionManager.LatestExePath, FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                ctx.Response.StatusCode = 200;
+                ctx.Response.ContentType = "application/octet-stream";
+                ctx.Response.ContentLength64 = fs.Length;
+                using (var os = ctx.Response.OutputStream) fs.CopyTo(os);
             }
         }
 

@@ -67,7 +67,7 @@ namespace BootTask.Server.Core
             Exec(@"
 CREATE TABLE IF NOT EXISTS groups(id INTEGER PRIMARY KEY AUTOINCREMENT, name TEXT NOT NULL);
 CREATE TABLE IF NOT EXISTS machines(id INTEGER PRIMARY KEY AUTOINCREMENT, name TEXT NOT NULL UNIQUE, ip TEXT,
-    status TEXT, group_id INTEGER);
+    status TEXT, group_id INTEGER, last_seen TEXT);
 CREATE TABLE IF NOT EXISTS tasks(id INTEGER PRIMARY KEY AUTOINCREMENT, name TEXT, type TEXT, file_id INTEGER,
     wallpaper_style TEXT, frequency TEXT, status INTEGER, enabled INTEGER, timeout INTEGER, created_at TEXT,
     target_all INTEGER, target_groups TEXT, targets TEXT);
@@ -130,6 +130,16 @@ CREATE TABLE IF NOT EXISTS audit_logs(id INTEGER PRIMARY KEY AUTOINCREMENT, cate
         public static void DeleteGroup(int id)
         {
             Exec("UPDATE machines SET group_id = NULL WHERE group_id = @p0; DELETE FROM groups WHERE id = @p0", id);
+        }
+
+        // ---------------- 客户机 ----------------
+
+        /// <summary>客户机签到：按机器名新增或更新 IP、在线状态与最后签到时间。</summary>
+        public static void CheckinMachine(string name, string ip)
+        {
+            Exec(@"INSERT INTO machines(name, ip, status, last_seen) VALUES(@p0, @p1, @p2, @p3)
+ON CONFLICT(name) DO UPDATE SET ip = excluded.ip, status = excluded.status, last_seen = excluded.last_seen",
+                name, ip, MachineStatus.Online, Now());
         }
 
         // ---------------- 计划 ----------------
