@@ -15,6 +15,8 @@ namespace BootTask.Server
             Scheduler.Init();
             UpdateService.Init();
             TrayService.Initialize();
+            UpdateService.OnUpdateAvailable += () =>
+                TrayService.ShowBalloon("发现新版本", "BootTask v" + UpdateService.Latest?.version + " 已发布，可在主窗口「检查更新」中安装。");
 
             // 关闭主窗口只是隐藏到托盘，程序继续运行
             var win = new MainWindow();

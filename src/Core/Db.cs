@@ -142,6 +142,18 @@ ON CONFLICT(name) DO UPDATE SET ip = excluded.ip, status = excluded.status, last
                 name, ip, MachineStatus.Online, Now());
         }
 
+        public static List<Machine> GetMachines()
+        {
+            return Query("SELECT m.id, m.name, m.ip, g.name, m.status FROM machines m LEFT JOIN groups g ON g.id = m.group_id ORDER BY m.name",
+                r => new Machine { id = Int(r, 0), name = Str(r, 1), ip = Str(r, 2), groupName = Str(r, 3), status = Str(r, 4) });
+        }
+
+        /// <summary>移动客户机到分组；groupId 为 null 表示未分组。</summary>
+        public static void SetMachineGroup(int machineId, int? groupId)
+        {
+            Exec("UPDATE machines SET group_id = @p0 WHERE id = @p1", groupId, machineId);
+        }
+
         // ---------------- 计划 ----------------
 
         public static List<PlanRow> GetPlanRowsForTask(int taskId)

@@ -26,6 +26,22 @@ namespace BootServer.Tests
         }
 
         [Fact]
+        public void MoveMachine_ToGroupAndBack_CountFollows()
+        {
+            var g = Db.AddGroup("三楼");
+            Db.CheckinMachine("pc9", "10.0.0.9");
+            var m = Db.GetMachines().Single();
+
+            Db.SetMachineGroup(m.id, g);
+            Assert.Equal(1, Db.GetGroups().Single().machineCount);
+            Assert.Equal("三楼", Db.GetMachines().Single().groupName);
+
+            Db.SetMachineGroup(m.id, null);
+            Assert.Equal(0, Db.GetGroups().Single().machineCount);
+            Assert.Null(Db.GetMachines().Single().groupName);
+        }
+
+        [Fact]
         public void PlanRows_StateTexts_ResetFailedOnlyForThatTask()
         {
             var g = Db.AddGroup("一楼");

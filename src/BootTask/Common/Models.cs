@@ -10,6 +10,16 @@ namespace BootTask.Common
         public int machineCount { get; set; }
     }
 
+    /// <summary>客户机</summary>
+    public class Machine
+    {
+        public int id { get; set; }
+        public string name { get; set; }
+        public string ip { get; set; }
+        public string groupName { get; set; }
+        public string status { get; set; }
+    }
+
     /// <summary>任务定义</summary>
     public class TaskDefinition
     {
