@@ -50,7 +50,7 @@ namespace BootTask.Server.Core
                     if (File.Exists(FilePath))
                         _d = JsonConvert.DeserializeObject<SettingsData>(File.ReadAllText(FilePath)) ?? new SettingsData();
                 }
-                catch (Exception e) { ApiServer.Log("[settings] 读取失败，使用默认设置: " + e.Message); }
+                catch (Exception e) { ApiServer.Log("settings", "读取失败，使用默认设置: " + e.Message); }
                 // 首次启动生成访问令牌，之后一直沿用
                 if (string.IsNullOrEmpty(_d.token))
                 {
