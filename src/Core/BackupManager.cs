@@ -14,7 +14,7 @@ namespace BootTask.Server.Core
         {
             if (!Directory.Exists(BackupDir)) Directory.CreateDirectory(BackupDir);
             // 先 checkpoint 合并 WAL 到主库，再复制单文件 .db（否则备份不完整）
-            try { Db.ForceWalCheckpoint(); } catch { }
+            Db.ForceWalCheckpoint();
             // Second-resolution timestamp; two backups within the same second write to the same
             // name and the later one overwrites the earlier.
             var dst = Path.Combine(BackupDir, "boot_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".db");

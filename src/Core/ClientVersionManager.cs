@@ -55,12 +55,16 @@ namespace BootTask.Server.Core
                     // version was read; an empty version forces a re-read on every call.
                     if (fi.LastWriteTimeUtc == _lastWrite && _version.Length > 0)
                         return;
-                    _size = fi.Length;
-                    _lastWrite = fi.LastWriteTimeUtc;
                     // The version keeps only Major.Minor.Build, so builds that differ only in
                     // Revision compare as equal and trigger no update.
-                    _version = ReadVersion(_exePath);
-                    _sha = ComputeSha(_exePath);
+                    var version = ReadVersion(_exePath);
+                    // Hashing comes before the cache is touched, so a file that cannot be read
+                    // yet keeps the old entry and is read again on the next call.
+                    var sha = ComputeSha(_exePath);
+                    _size = fi.Length;
+                    _lastWrite = fi.LastWriteTimeUtc;
+                    _version = version;
+                    _sha = sha;
                 }
                 catch (Exception e) { ApiServer.Log("[clientver] refresh: " + e.Message); }
             }

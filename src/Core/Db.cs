@@ -80,10 +80,12 @@ CREATE TABLE IF NOT EXISTS audit_logs(id INTEGER PRIMARY KEY AUTOINCREMENT, cate
     detail TEXT, created_at TEXT);");
         }
 
-        /// <summary>把 WAL 合并进主库文件。</summary>
+        /// <summary>把 WAL 合并进主库文件；数据库忙、未能合并完时抛出 IOException。</summary>
         public static void ForceWalCheckpoint()
         {
-            Exec("PRAGMA wal_checkpoint(TRUNCATE);");
+            // 结果首列 busy=1 表示仍有连接占用，WAL 未能全部合并
+            if (Query("PRAGMA wal_checkpoint(TRUNCATE);", r => r.GetInt32(0))[0] != 0)
+                throw new IOException("数据库忙，WAL 未能合并到主库");
         }
 
         /// <summary>替换主库文件前：checkpoint，关闭连接池，回收未释放的连接。</summary>
