@@ -58,10 +58,10 @@ namespace BootTask.Server.Pages
                     IpBox.Items.Add($"{nic.Name} — {addr.Address}");
                 }
             }
-            // Matching uses Contains on the display text, so the first entry containing BindIP
-            // wins; if none matches, index 0 is used.
+            // An entry matches when one of its parts around the em dash equals BindIP; if none
+            // matches, index 0 is used.
             for (int i = 0; i < IpBox.Items.Count; i++)
-                if (IpBox.Items[i].ToString().Contains(SettingsManager.BindIP)) { IpBox.SelectedIndex = i; break; }
+                if (IpBox.Items[i].ToString().Split('—').Select(x => x.Trim()).Contains(SettingsManager.BindIP)) { IpBox.SelectedIndex = i; break; }
             if (IpBox.SelectedIndex < 0) IpBox.SelectedIndex = 0;
 
             PortBox.Text = SettingsManager.Port.ToString();

@@ -251,9 +251,9 @@ namespace BootTask.Server.Pages
                 get { return _t.enabled; }
                 set
                 {
-                    // The in-memory task changes at once, but the database write is
-                    // fire-and-forget. Errors are swallowed, so the checkbox can disagree with the
-                    // stored status until the list reloads.
+                    // The in-memory task changes at once and the database write runs in the
+                    // background; a failed write is reported, since the checkbox then disagrees
+                    // with the stored status until the list reloads.
                     _t.enabled = value;
                     // Disabling uses status 2, the same value used to retire old global
                     // wallpapers, so it keeps the record but the task no longer runs.
@@ -262,7 +262,7 @@ namespace BootTask.Server.Pages
                     // The id is copied into a local so the background lambda does not depend on
                     // _t.
                     var tid = _t.id;
-                    Task.Run(() => { try { Db.UpdateTaskStatus(tid, st); } catch { } });
+                    Task.Run(() => { try { Db.UpdateTaskStatus(tid, st); } catch (Exception ex) { Application.Current.Dispatcher.BeginInvoke(new Action(() => MessageBox.Show("保存状态失败：" + ex.Message))); } });
                 }
             }
             public string TargetText { get; }
