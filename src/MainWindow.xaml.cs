@@ -129,14 +129,7 @@ namespace BootTask.Server
         /// <summary>外置升级器启动后：按托盘退出的方式关闭服务并退出进程。</summary>
         public void BeginUpdateRestart()
         {
-            try { ApiServer.BeginAppShutdown(); } catch { }
-            TrayService.IsExiting = true;
-            try { SettingsManager.Save(); } catch { }
-            try { ApiServer.Stop(); } catch { }
-            try { Scheduler.StopTimer(); } catch { }
-            try { UpdateService.Stop(); } catch { }
-            try { TrayService.Cleanup(); } catch { }
-            Environment.Exit(0);
+            TrayService.DoExit();
         }
     }
 }

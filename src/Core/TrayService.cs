@@ -201,7 +201,7 @@ namespace BootTask.Server.Core
             return t.Substring(0, 63);
         }
 
-        private static void DoExit()
+        internal static void DoExit()
         {
             try { ApiServer.BeginAppShutdown(); } catch { }
             IsExiting = true;
