@@ -66,7 +66,7 @@ namespace BootTask.Server.Pages
 
             PortBox.Text = SettingsManager.Port.ToString();
             UpdateUrlBox.Text = string.IsNullOrWhiteSpace(SettingsManager.UpdateUrl)
-                ? "https://updates.example/BootTask%E6%9B%B4%E6%96%B0/latest.json"
+                ? SettingsManager.DefaultUpdateUrl
                 : SettingsManager.UpdateUrl;
 
             IpBox.SelectionChanged += (s, e) => UpdatePreview();
@@ -119,7 +119,7 @@ namespace BootTask.Server.Pages
                 string url = (UpdateUrlBox.Text ?? "").Trim();
                 // The built-in default URL is saved as an empty string, so InitSettings shows it
                 // again and the stored value stays empty until a different URL is entered.
-                SettingsManager.UpdateUrl = url == "https://updates.example/BootTask%E6%9B%B4%E6%96%B0/latest.json" ? "" : url;
+                SettingsManager.UpdateUrl = url == SettingsManager.DefaultUpdateUrl ? "" : url;
                 SettingsManager.Save();
                 // The restart is deferred by 600 ms, and a failure to schedule it is ignored so
                 // the settings still count as saved.

@@ -1,3 +1,4 @@
+using BootTask.Common;
 using BootTask.Server.Core;
 using System;
 using System.Collections.Generic;
@@ -43,7 +44,7 @@ namespace BootTask.Server.Pages
         public void LoadManifest(UpdateManifest m, bool hasUpdate = true)
         {
             _manifest = m;
-            CurVerText.Text = "v2.1.8";
+            CurVerText.Text = "v" + AppInfo.AppVersion;
             NewVerText.Text = "v" + m.version;
             NotesText.Text = string.IsNullOrWhiteSpace(m.notes) ? "（本次更新未提供说明）" : m.notes;
 
@@ -113,12 +114,12 @@ namespace BootTask.Server.Pages
             // version, the first one in manifest order is used.
             var rel = (_manifest.releases ?? new List<ReleaseInfo>()).FirstOrDefault(x => x.version == ver);
             if (rel == null || rel.server == null) { MessageBox.Show("该版本信息缺失。", "更新"); return; }
-            // Rollback is judged against the hard-coded installed version, the same one shown in
+            // Rollback is judged against the installed version, the same one shown in
             // CurVerText. Only a lower version asks for confirmation, and a higher one downloads
             // straight away.
-            if (CompareVersion(rel.version, "2.1.8") == 0)
+            if (CompareVersion(rel.version, AppInfo.AppVersion) == 0)
             { MessageBox.Show("当前安装的就是 v" + rel.version, "更新"); return; }
-            if (CompareVersion(rel.version, "2.1.8") < 0)
+            if (CompareVersion(rel.version, AppInfo.AppVersion) < 0)
             {
                 if (MessageBox.Show("即将回退到 v" + rel.version + "。\n旧版本可能无法识别新版数据库结构，确定继续吗？", "回退确认", MessageBoxButton.YesNo, MessageBoxImage.Exclamation) != MessageBoxResult.Yes) return;
             }
