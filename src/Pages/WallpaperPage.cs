@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
+using TaskStatus = BootTask.Common.TaskStatus;
 
 namespace BootTask.Server.Pages
 {
@@ -86,11 +87,11 @@ namespace BootTask.Server.Pages
                 var task = new TaskDefinition
                 {
                     name = "壁纸 - " + Path.GetFileNameWithoutExtension(_localPath),
-                    type = "wallpaper",
+                    type = TaskType.Wallpaper,
                     fileId = fe.id,
                     wallpaperStyle = style,
-                    frequency = "every-boot",
-                    status = 1,
+                    frequency = Frequency.EveryBoot,
+                    status = TaskStatus.Enabled,
                     enabled = true,
                     timeout = 60,
                     createdAt = DateTime.Now
@@ -117,10 +118,10 @@ namespace BootTask.Server.Pages
                     // exclude itself. Only enabled targetAll wallpaper tasks are retired. Group
                     // tasks stay untouched, so a group and a global wallpaper can both be active.
                     var oldTasks = (Db.GetTasks() ?? new List<TaskDefinition>())
-                        .Where(t => t.type == "wallpaper" && t.id != task.id && t.targetAll && t.enabled)
+                        .Where(t => t.type == TaskType.Wallpaper && t.id != task.id && t.targetAll && t.enabled)
                         .ToList();
                     foreach (var old in oldTasks)
-                        Db.UpdateTaskStatus(old.id, 2); // 状态=2(待发布)，保留记录不再执行
+                        Db.UpdateTaskStatus(old.id, TaskStatus.Paused); // 暂停，保留记录不再执行
                 }
                 Db.AddAudit("ui", "deploy-wallpaper", task.name);
                 MessageBox.Show("壁纸任务已下发。");
@@ -155,7 +156,7 @@ namespace BootTask.Server.Pages
             {
                 try
                 {
-                    var tasks = (Db.GetTasks()?.Where(t => t.type == "wallpaper")
+                    var tasks = (Db.GetTasks()?.Where(t => t.type == TaskType.Wallpaper)
                                  .ToList() ?? new List<TaskDefinition>());
                     return (tasks, groups: Db.GetGroups() ?? new List<Group>(), err: (Exception)null);
                 }
@@ -199,7 +200,7 @@ namespace BootTask.Server.Pages
             var restored = false;
             if (keepTag != null)
             {
-                foreach (ComboBoxItem it in TargetBox.Items.OfType<ComboBoxItem>())
+                foreach (var it in TargetBox.Items.OfType<ComboBoxItem>())
                 {
                     if (it.Tag?.ToString() == keepTag)
                     {
@@ -255,9 +256,9 @@ namespace BootTask.Server.Pages
                     // background; a failed write is reported, since the checkbox then disagrees
                     // with the stored status until the list reloads.
                     _t.enabled = value;
-                    // Disabling uses status 2, the same value used to retire old global
+                    // Disabling uses Paused, the same status used to retire old global
                     // wallpapers, so it keeps the record but the task no longer runs.
-                    var st = value ? 1 : 2; // 启用=1(待执行)，禁用=2(待发布)
+                    var st = value ? TaskStatus.Enabled : TaskStatus.Paused;
                     _t.status = st;
                     // The id is copied into a local so the background lambda does not depend on
                     // _t.

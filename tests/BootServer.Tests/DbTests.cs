@@ -86,7 +86,7 @@ namespace BootServer.Tests
             Assert.True(back.enabled && back.targetAll);
             Assert.Equal(task.createdAt, back.createdAt);
 
-            Db.UpdateTaskStatus(task.id, 2);
+            Db.UpdateTaskStatus(task.id, TaskStatus.Paused);
             back = Db.GetTasks().Single(t => t.id == task.id);
             Assert.Equal(2, back.status);
             Assert.False(back.enabled);
