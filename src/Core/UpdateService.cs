@@ -220,7 +220,7 @@ namespace BootTask.Server.Core
         /// <summary>
         /// 下载文件到指定路径。progress(0..100) 可为空。
         /// 返回实际下载的字节数；如提供期望sha256则校验，失败抛异常并删掉临时文件。
-        /// v1.5: cancellable（超时与取消）
+        /// 支持超时与取消。
         /// </summary>
         public static long DownloadPackage(string url, string destPath, string expectedSha256, Action<int> progress)
         {
@@ -239,7 +239,7 @@ namespace BootTask.Server.Core
                 req.Timeout = 15 * 1000;
                 req.ReadWriteTimeout = 20 * 1000;
                 req.AllowWriteStreamBuffering = false;
-                // v1.7: 取消令牌绑定到请求，取消时中止连接（避免挂起工作线程）
+                // 取消令牌绑定到请求，取消时中止连接（避免挂起工作线程）
                 ct.Register(() => { try { req.Abort(); } catch { } });
 
                 long total = 0;
@@ -253,7 +253,7 @@ namespace BootTask.Server.Core
                     int lastPct = -1;
                     while (true)
                     {
-                        ct.ThrowIfCancellationRequested(); // v1.5: 支持中途取消
+                        ct.ThrowIfCancellationRequested(); // 支持中途取消
                         int n = stream.Read(buf, 0, buf.Length);
                         if (n <= 0) break;
                         fs.Write(buf, 0, n);
@@ -279,7 +279,7 @@ namespace BootTask.Server.Core
                     using (var fs = File.OpenRead(destPath))
                     using (var sha = SHA256.Create())
                     {
-                        ct.ThrowIfCancellationRequested(); // v1.5: 哈希计算可取消
+                        ct.ThrowIfCancellationRequested(); // 哈希计算可取消
                         actual = BitConverter.ToString(sha.ComputeHash(fs)).Replace("-", "").ToLowerInvariant();
                     }
                     if (!string.Equals(actual, expectedSha256.Trim().ToLowerInvariant(), StringComparison.OrdinalIgnoreCase))
