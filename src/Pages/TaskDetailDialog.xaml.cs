@@ -47,7 +47,7 @@ namespace BootTask.Server.Pages
             string kw = SearchBox.Text?.Trim();
             if (!string.IsNullOrEmpty(kw))
                 q = q.Where(r => r.machineName?.IndexOf(kw, StringComparison.OrdinalIgnoreCase) >= 0);
-            Grid.ItemsSource = q.ToList();
+            PlanGrid.ItemsSource = q.ToList();
         }
 
         private void RerunAll_Click(object sender, RoutedEventArgs e)
