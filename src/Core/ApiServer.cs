@@ -68,8 +68,9 @@ namespace BootTask.Server.Core
                 catch (Exception e)
                 {
                     try { listener.Close(); } catch { }
-                    Log("api", "监听 " + prefix + " 失败: " + e.Message);
-                    SetState(ServiceState.Error, "监听 " + prefix + " 失败: " + e.Message);
+                    var error = "监听 " + prefix + " 失败: " + e.Message;
+                    Log("api", error);
+                    SetState(ServiceState.Error, error);
                     return;
                 }
                 _listener = listener;
